@@ -1,6 +1,3 @@
-using CommunicationObject;
-using CommunicationObject.PLC;
-using CommunicationObject.PLC.S7;
 using Snap7;
 using System;
 using System.Collections.Generic;
