@@ -115,13 +115,13 @@ namespace NetCommunicationLibrary
 				res = new byte[Parse.GetSize()];
 				if (write)
 				{
-					// The copy starts at Offset * 2 plus the item stride. Example: Offset 3, size
-					// 4 and arrayId 1 give 6 + 4 = 10.
-					Array.Copy(Tag.WriteRawData, (Parse.Offset * 2) + arrayId * Parse.GetSize(), source_arr, 0, res.Count());
+					// The copy starts at Offset plus the item stride. Example: Offset 3, size
+					// 4 and arrayId 1 give 3 + 4 = 7.
+					Array.Copy(Tag.WriteRawData, Parse.Offset + arrayId * Parse.GetSize(), source_arr, 0, res.Count());
 				}
 				else
 				{
-					Array.Copy(Tag.ReadRawData, (Parse.Offset * 2) + arrayId * Parse.GetSize(), source_arr, 0, res.Count());			
+					Array.Copy(Tag.ReadRawData, Parse.Offset + arrayId * Parse.GetSize(), source_arr, 0, res.Count());			
 				}
 				res = SortByOrder(source_arr, order);
 			}
@@ -1588,13 +1588,14 @@ namespace NetCommunicationLibrary
 			// change the cached read data.
 			st.Tag.WriteRawData = st.Tag.ReadRawData;
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
 				byte[] source_arr = new byte[(SubTag.GetSize())];
-				// Always takes two bytes at Offset * 2, whatever GetSize() returns.
-				Array.Copy(st.Tag.WriteRawData, SubTag.Offset * 2, source_arr, 0, 2);
+				// Takes the two bytes of the item's word.
+				Array.Copy(st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), source_arr, 0, 2);
 
 				// Puts the bytes into native order before the word is decoded. The second
 				// SortByOrder after the change puts them back into device order.
@@ -1628,6 +1629,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1651,6 +1653,7 @@ namespace NetCommunicationLibrary
 			st.Tag = Tag;
 			st.Tag.WriteRawData = st.Tag.ReadRawData;
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
@@ -1667,7 +1670,7 @@ namespace NetCommunicationLibrary
 					begin = 0;
 				// Overwrites that position in source_arr with the byte already in the tag buffer,
 				// leaving the other byte from the new value.
-				Array.Copy(st.Tag.WriteRawData, SubTag.Offset * 2 + begin, source_arr, begin, 1);
+				Array.Copy(st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize() + begin, source_arr, begin, 1);
 
 				Marshal.FreeHGlobal(pnt);
 
@@ -1677,6 +1680,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1700,6 +1704,7 @@ namespace NetCommunicationLibrary
 			st.Tag = Tag;
 			st.Tag.WriteRawData = st.Tag.ReadRawData;
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
@@ -1716,6 +1721,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1739,6 +1745,7 @@ namespace NetCommunicationLibrary
 			st.Tag = Tag;
 			st.Tag.WriteRawData = st.Tag.ReadRawData;
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
@@ -1755,6 +1762,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1778,9 +1786,10 @@ namespace NetCommunicationLibrary
 			st.Tag = Tag;
 
 			// Replaces the write buffer with a new zero-filled array of the same length. Only this
-			// item's bytes are non-zero when it is sent, and ReadRawData is left untouched.
+			// item's bytes are non-zero in it, and ReadRawData is left untouched.
 			st.Tag.WriteRawData = new byte[st.Tag.ReadRawData.Length];
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 
 			try
 			{
@@ -1798,6 +1807,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1822,6 +1832,7 @@ namespace NetCommunicationLibrary
 
 			st.Tag.WriteRawData = new byte[st.Tag.ReadRawData.Length];
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
@@ -1838,6 +1849,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1862,6 +1874,7 @@ namespace NetCommunicationLibrary
 
 			st.Tag.WriteRawData = new byte[st.Tag.ReadRawData.Length];
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
@@ -1878,6 +1891,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1901,6 +1915,7 @@ namespace NetCommunicationLibrary
 			st.Tag = Tag;
 			st.Tag.WriteRawData = st.Tag.ReadRawData;
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
@@ -1920,6 +1935,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, from_arr, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1943,6 +1959,7 @@ namespace NetCommunicationLibrary
 			st.Tag = Tag;
 			st.Tag.WriteRawData = st.Tag.ReadRawData;
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 
 			Encoding enc = Encoding.Default;
 			try
@@ -1960,6 +1977,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), new int[] {st.RawData.Length, source_arr.Length}.Min());
 					Array.Copy(source_arr, 0, st.RawData, 0, new int[] {st.RawData.Length, source_arr.Length}.Min());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }
@@ -1983,6 +2001,7 @@ namespace NetCommunicationLibrary
 			st.Tag = Tag;
 			st.Tag.WriteRawData = st.Tag.ReadRawData;
 			st.ParseName = ParseTagName;
+			st.arrayId = arrayId;
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
@@ -1999,6 +2018,7 @@ namespace NetCommunicationLibrary
 					Array.Copy(source_arr, 0, st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize(), st.RawData.Count());
 					Array.Copy(source_arr, 0, st.RawData, 0, st.RawData.Count());
 					QueueTag.Enqueue(st);
+					result = true;
 				}
 			}
 			catch (Exception) { }

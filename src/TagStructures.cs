@@ -405,7 +405,7 @@ namespace NetCommunicationLibrary
                     // recorded as ConnectionLost.
                     TagParse parse = Tag.Tag.Parse.Find(x => x.Name == name);
                     //Указываем что и куда копировать
-                    Array.Copy(Tag.Tag.WriteRawData,parse.Offset + Tag.arrayId * parse.GetSize(), buffer, 0, parse.GetSize());
+                    Array.Copy(Tag.RawData, 0, buffer, 0, parse.GetSize());
 
                     //Пишем в данные в хардваре - сразу асинхронно без задержки нельзя - что бы не получилась гонка потоков с цикличным чтением
                     res = Client.WriteArea(Snap7.S7Client.S7AreaDB, ((S7TagProperties)Tag.Tag.Properties).DataBlockNumber, ((S7TagProperties)Tag.Tag.Properties).Offset+ parse.Offset + Tag.arrayId * parse.GetSize(), parse.GetSize(), Snap7.S7Client.S7WLByte, buffer);
