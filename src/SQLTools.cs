@@ -237,6 +237,8 @@ namespace NetCommunicationLibrary
         {
             // Создаем соединение
             DB.SQLConn = new System.Data.SqlClient.SqlConnection(GetConnectionString(DB));
+            // Сбрасываем результат прошлого запроса
+            DB.Reader = null;
 
             // Создаем объект Command
             DB.SQLCmd = new System.Data.SqlClient.SqlCommand();
@@ -259,8 +261,7 @@ namespace NetCommunicationLibrary
             // Открываем соединение
             try
             {
-                // If Open fails, the method returns with DB.Reader left unchanged, so the caller
-                // may see a reader from an earlier call.
+                // If Open fails, the method returns with DB.Reader null.
                 DB.SQLConn.Open();
             }
             catch (Exception ex)

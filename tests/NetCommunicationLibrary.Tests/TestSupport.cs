@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Collections.Generic;
+using System.Windows.Forms;
 using NetCommunicationLibrary;
 using Xunit;
 
@@ -26,6 +28,29 @@ namespace NetCommunicationLibrary.Tests
                 Assert.True(watch.ElapsedMilliseconds < timeoutMs, "condition not reached in time");
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>A grid as the program's forms hold them: the user adds no rows.</summary>
+        public static DataGridView Grid()
+        {
+            return new DataGridView { AllowUserToAddRows = false };
+        }
+
+        /// <summary>The texts of the messages a Log holds, pushed through its grid as the program does.</summary>
+        public static List<string> LogMessages(Log log)
+        {
+            var dg = Grid();
+            log.GreateTable(ref dg);
+            int before;
+            do
+            {
+                before = dg.Rows.Count;
+                log.PushLogMessage(ref dg);
+            } while (dg.Rows.Count > before);
+            var result = new List<string>();
+            foreach (DataGridViewRow row in dg.Rows)
+                result.Add(row.Cells[4].Value.ToString());
+            return result;
         }
 
         /// <summary>Runs CommServerTread on its own thread, as a caller does; Dispose stops it.</summary>
