@@ -38,6 +38,31 @@ namespace NetCommunicationLibrary.Tests
             }
         }
 
+        // J3: a blocked thread reads nothing but still drains the queue and updates the forms
+        [Fact]
+        public void BlockedPollingSkipsReadsButStillWrites()
+        {
+            using (var plc = new S7ControllerStandIn("127.0.0.33"))
+            {
+                plc.AddBlock(5, 4);
+                plc.Start();
+                var srv = new S7Server("PLC1", "127.0.0.33", 0, 2);
+                srv.AddRawTag("T", "", 5, 0, 4, true);
+                srv.AddParse("T", "i", 2, TagType.typeInt, 0, "1;0");
+                srv.ThreadBlocking = true;
+                int updates = 0;
+                srv.formUpdate = tags => updates++;
+
+                Assert.True(srv.SetValue("T", "i", "258", 0));
+                using (var polling = new TestSupport.Polling(srv))
+                    polling.Passes(2);
+
+                Assert.True(updates >= 2);
+                Assert.Equal(new byte[] { 0, 0, 1, 2 }, plc.Read(5, 0, 4));
+                Assert.Equal(TagState.WriteOk, srv.CyclicTag[0].lastReadState);
+            }
+        }
+
         // J3: the link state when no controller answers
         [Fact]
         public void MissingControllerRaisesExchangeErrorAfterFourFailedPasses()

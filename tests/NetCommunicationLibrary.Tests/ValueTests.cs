@@ -113,6 +113,22 @@ namespace NetCommunicationLibrary.Tests
             Assert.Empty(srv.QueueTag);
         }
 
+        // J5: a write the controller refuses
+        [Fact]
+        public void WriteOutsideTheBlockEndsInWriteError()
+        {
+            srv.AddRawTag("Far", "", 1, 60, 8, false);
+            srv.AddParse("Far", "x", 4, TagType.typeInt, 0, "1;0");
+            Pass();
+
+            Assert.True(srv.SetValue("Far", "x", "1", 0));
+            Pass();
+
+            Assert.Equal(TagState.WriteError, srv.CyclicTag[1].lastReadState);
+            Assert.True(srv.CyclicTag[1].lastError);
+            Assert.Equal(new byte[4], plc.Read(1, 60, 4));
+        }
+
         // J4: output formats and state
         [Fact]
         public void GetValueFormatsKnownBytes()
