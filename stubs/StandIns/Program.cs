@@ -22,7 +22,7 @@ namespace StandIns
                 controller.AddBlock(Convert.ToInt32(block[0]), Convert.ToInt32(block[1]));
             }
             controller.Start();
-            Console.WriteLine("S7 controller stand-in on " + args[1] + ":" + S7ControllerStandIn.Port);
+            Console.WriteLine("S7 controller stand-in on " + args[1] + ":" + controller.Port);
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }

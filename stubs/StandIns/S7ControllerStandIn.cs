@@ -6,26 +6,19 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 
 namespace StandIns
 {
-    public class S7ControllerStandIn : IDisposable
+    public class S7ControllerStandIn : TcpStandIn
     {
-        public const int Port = 102;
         public const int AreaDB = 0x84;
         public const int ErrorAddressOutOfRange = 5;
 
         readonly Dictionary<int, byte[]> blocks = new Dictionary<int, byte[]>();
-        readonly List<TcpClient> clients = new List<TcpClient>();
-        readonly TcpListener listener;
 
-        public S7ControllerStandIn(string address)
+        public S7ControllerStandIn(string address) : base(address, 102)
         {
-            listener = new TcpListener(IPAddress.Parse(address), Port);
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         }
 
         public void AddBlock(int number, int size)
@@ -55,95 +48,43 @@ namespace StandIns
                     Array.Clear(block, 0, block.Length);
         }
 
-        public void Start()
+        protected override void Serve(NetworkStream stream)
         {
-            listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            listener.Stop();
-            lock (clients)
+            var reader = new BinaryReader(stream);
+            var writer = new BinaryWriter(stream);
+            while (true)
             {
-                foreach (var client in clients)
-                    client.Close();
-                clients.Clear();
-            }
-        }
+                byte op = reader.ReadByte();
+                int area = reader.ReadInt32();
+                int number = reader.ReadInt32();
+                int start = reader.ReadInt32();
+                int amount = reader.ReadInt32();
+                reader.ReadInt32(); // word length: the client counts in bytes
+                byte[] data = op == 2 ? reader.ReadBytes(amount) : null;
 
-        public void Dispose()
-        {
-            Stop();
-        }
-
-        void AcceptLoop()
-        {
-            try
-            {
-                while (true)
+                var reply = new MemoryStream();
+                var replyWriter = new BinaryWriter(reply);
+                lock (blocks)
                 {
-                    var client = listener.AcceptTcpClient();
-                    lock (clients) clients.Add(client);
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (Exception)
-            {
-                // the listener was stopped
-            }
-        }
-
-        void Serve(TcpClient client)
-        {
-            try
-            {
-                var stream = client.GetStream();
-                var reader = new BinaryReader(stream);
-                var writer = new BinaryWriter(stream);
-                while (true)
-                {
-                    byte op = reader.ReadByte();
-                    int area = reader.ReadInt32();
-                    int number = reader.ReadInt32();
-                    int start = reader.ReadInt32();
-                    int amount = reader.ReadInt32();
-                    reader.ReadInt32(); // word length: the client counts in bytes
-                    byte[] data = op == 2 ? reader.ReadBytes(amount) : null;
-
-                    var reply = new MemoryStream();
-                    var replyWriter = new BinaryWriter(reply);
-                    lock (blocks)
+                    byte[] block;
+                    if (area != AreaDB || !blocks.TryGetValue(number, out block) || start < 0 || amount < 0
+                        || start + amount > block.Length || (op != 1 && op != 2))
                     {
-                        byte[] block;
-                        if (area != AreaDB || !blocks.TryGetValue(number, out block) || start < 0 || amount < 0
-                            || start + amount > block.Length || (op != 1 && op != 2))
-                        {
-                            replyWriter.Write(ErrorAddressOutOfRange);
-                        }
-                        else if (op == 1)
-                        {
-                            replyWriter.Write(0);
-                            replyWriter.Write(block, start, amount);
-                        }
-                        else
-                        {
-                            Array.Copy(data, 0, block, start, amount);
-                            replyWriter.Write(0);
-                        }
+                        replyWriter.Write(ErrorAddressOutOfRange);
                     }
-                    writer.Write(reply.ToArray());
-                    writer.Flush();
+                    else if (op == 1)
+                    {
+                        replyWriter.Write(0);
+                        replyWriter.Write(block, start, amount);
+                    }
+                    else
+                    {
+                        Array.Copy(data, 0, block, start, amount);
+                        replyWriter.Write(0);
+                    }
                 }
-            }
-            catch (Exception)
-            {
-                // the client went away or the stand-in was stopped
-            }
-            finally
-            {
-                client.Close();
-                lock (clients) clients.Remove(client);
+                writer.Write(reply.ToArray());
+                writer.Flush();
             }
         }
     }

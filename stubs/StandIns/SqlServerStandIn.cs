@@ -6,14 +6,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace StandIns
 {
-    public class SqlServerStandIn : IDisposable
+    public class SqlServerStandIn : TcpStandIn
     {
         /// <summary>Columns and rows a procedure returns; a procedure may return null for no rows.</summary>
         public class ResultSet
@@ -38,18 +36,9 @@ namespace StandIns
 
         readonly Dictionary<string, Func<IDictionary<string, object>, ResultSet>> procedures =
             new Dictionary<string, Func<IDictionary<string, object>, ResultSet>>(StringComparer.OrdinalIgnoreCase);
-        readonly List<TcpClient> clients = new List<TcpClient>();
-        readonly TcpListener listener;
 
-        public SqlServerStandIn(string address, int port)
+        public SqlServerStandIn(string address, int port) : base(address, port)
         {
-            listener = new TcpListener(IPAddress.Parse(address), port);
-        }
-
-        /// <summary>The port listened on; useful when 0 was given.</summary>
-        public int Port
-        {
-            get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
         }
 
         public void Register(string name, Func<IDictionary<string, object>, ResultSet> body)
@@ -57,82 +46,30 @@ namespace StandIns
             lock (procedures) procedures[name] = body;
         }
 
-        public void Start()
+        protected override void Serve(NetworkStream stream)
         {
-            listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            listener.Stop();
-            lock (clients)
+            byte type;
+            byte[] message;
+            while ((message = ReadMessage(stream, out type)) != null)
             {
-                foreach (var client in clients)
-                    client.Close();
-                clients.Clear();
-            }
-        }
-
-        public void Dispose()
-        {
-            Stop();
-        }
-
-        void AcceptLoop()
-        {
-            try
-            {
-                while (true)
+                switch (type)
                 {
-                    var client = listener.AcceptTcpClient();
-                    lock (clients) clients.Add(client);
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    case PacketPrelogin:
+                        Send(stream, PreloginReply());
+                        break;
+                    case PacketLogin:
+                        Send(stream, LoginReply());
+                        break;
+                    case PacketRpc:
+                        Send(stream, RunProcedure(message));
+                        break;
+                    case PacketAttention:
+                        Send(stream, Done(0xFD, 0x0020, 0));
+                        break;
+                    default:
+                        Send(stream, Done(0xFD, 0, 0));
+                        break;
                 }
-            }
-            catch (Exception)
-            {
-                // the listener was stopped
-            }
-        }
-
-        void Serve(TcpClient client)
-        {
-            try
-            {
-                var stream = client.GetStream();
-                byte type;
-                byte[] message;
-                while ((message = ReadMessage(stream, out type)) != null)
-                {
-                    switch (type)
-                    {
-                        case PacketPrelogin:
-                            Send(stream, PreloginReply());
-                            break;
-                        case PacketLogin:
-                            Send(stream, LoginReply());
-                            break;
-                        case PacketRpc:
-                            Send(stream, RunProcedure(message));
-                            break;
-                        case PacketAttention:
-                            Send(stream, Done(0xFD, 0x0020, 0));
-                            break;
-                        default:
-                            Send(stream, Done(0xFD, 0, 0));
-                            break;
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                // the client went away, sent what this stand-in does not speak, or it was stopped
-            }
-            finally
-            {
-                client.Close();
-                lock (clients) clients.Remove(client);
             }
         }
 
