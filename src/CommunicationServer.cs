@@ -1442,7 +1442,7 @@ namespace NetCommunicationLibrary
 					case TagType.typeDouble:
 						try
 						{
-							 UInt32 uintValue = UInt32.Parse (NewValue, NumberStyles.HexNumber);
+							 UInt64 uintValue = UInt64.Parse (NewValue, NumberStyles.HexNumber);
 							 byte[] byteValue = BitConverter.GetBytes(uintValue);
 							 double doubleValue= BitConverter.ToDouble(byteValue, 0);
 							strValue = doubleValue.ToString();
@@ -1484,8 +1484,8 @@ namespace NetCommunicationLibrary
 					case TagType.typeDouble:
 						try
 						{
-							string strHex = Convert.ToString(Convert.ToInt32(NewValue, 2), 16);
-							UInt32 uintValue = UInt32.Parse (strHex, NumberStyles.HexNumber);
+							string strHex = Convert.ToString(Convert.ToInt64(NewValue, 2), 16);
+							UInt64 uintValue = UInt64.Parse (strHex, NumberStyles.HexNumber);
 							 byte[] byteValue = BitConverter.GetBytes(uintValue);
 							 double doubleValue = BitConverter.ToDouble(byteValue, 0);
 							strValue = doubleValue.ToString();

@@ -93,10 +93,15 @@ namespace NetCommunicationLibrary.Tests
             Assert.True(srv.SetValue("T", "w", "hex", "1F", 0));
             Assert.True(srv.SetValue("T", "i", "bin", "101", 0));
             Assert.True(srv.SetValue("T", "r", "hex", "3F800000", 0));
+            Assert.True(srv.SetValue("T", "d", "hex", "4002000000000000", 0));
             Pass();
             Assert.Equal("31", srv.GetValue("T", "w", 0, ""));
             Assert.Equal("5", srv.GetValue("T", "i", 0, ""));
             Assert.Equal("1", srv.GetValue("T", "r", 0, ""));
+            Assert.Equal("2.25", srv.GetValue("T", "d", 0, ""));
+            Assert.True(srv.SetValue("T", "d", "bin", "100000000001000" + new string('0', 48), 0));
+            Pass();
+            Assert.Equal("3", srv.GetValue("T", "d", 0, ""));
         }
 
         // J5: harmless mistakes change nothing
