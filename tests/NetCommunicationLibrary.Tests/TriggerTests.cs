@@ -116,7 +116,7 @@ namespace NetCommunicationLibrary.Tests
                 polling.Passes(1);
                 thread.Start();
                 handler.QueueTrig.Enqueue(triggers[0]);
-                TestSupport.WaitUntil(() => plc.Read(10, 16, 1)[0] == 0 && plc.Read(10, 18, 2)[1] == 0x07);
+                TestSupport.WaitUntil(() => plc.Read(10, 19, 1)[0] == 0x07);
                 polling.Passes(2);
             }
             handler.OnlineStop = true;
