@@ -12,8 +12,8 @@ namespace StandIns
 {
     public class S7ControllerStandIn : TcpStandIn
     {
-        public const int AreaDB = 0x84;
-        public const int ErrorAddressOutOfRange = 5;
+        const int AreaDB = 0x84;
+        const int ErrorAddressOutOfRange = 5;
 
         readonly Dictionary<int, byte[]> blocks = new Dictionary<int, byte[]>();
 
