@@ -351,10 +351,8 @@ namespace NetCommunicationLibrary
 			
 			switch (SubTag.Type)
 			{
-				// Bool items are read through the byte overload, so the boxed result is the raw
-				// byte at the item, not a single bit.
 				case TagType.typeBool:
-					var BoolRes = new byte();
+					var BoolRes = false;
 					GetItemValue(TagName, ParseTagName, ref BoolRes, arrayId);
 					result = BoolRes;
 					break;
@@ -2128,8 +2126,11 @@ namespace NetCommunicationLibrary
 						locTag = CyclicTag[CurrTag];
 						if (!ThreadBlocking)
 						{
-							UploadTag(ref locTag);
-							if (DelayBetweenRequest > 0) Thread.Sleep(DelayBetweenRequest);
+							lock (this)
+							{
+								UploadTag(ref locTag);
+								if (DelayBetweenRequest > 0) Thread.Sleep(DelayBetweenRequest);
+							}
 							if (NeedUpdateUponchange) {
 								if (formUpdate != null)
 									formUpdate(CyclicTag);

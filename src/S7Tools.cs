@@ -711,7 +711,7 @@ namespace NetCommunicationLibrary
                 if (tg != null)
                     {
                     Server.ThreadBlocking = true;
-                    Server.UploadTag(ref tg);
+                    lock (Server) Server.UploadTag(ref tg);
                     Server.ThreadBlocking = false;
                     resultList.Add(tg);
                     }
@@ -817,8 +817,8 @@ namespace NetCommunicationLibrary
 
                         while ((s = sr.ReadLine()) != null)
                         {
-                            // Splits on ';' only: the leading spaces written by SaveTagListToFile
-                            // stay in each value and reach SetValue as is.
+                            // Splits on ';'; the one leading space that SaveTagListToFile writes
+                            // before each value is dropped before SetValue.
                             if (StringIsComment(s) == false)
                             {
                                 string[] DataArray = s.Split(new char[] { ';' });
@@ -836,7 +836,7 @@ namespace NetCommunicationLibrary
                                         // line is lost, after earlier fields were already written.
                                         for ( int index = 1; index < DataArray.Length ; index ++ )
                                             {
-                                                Plc.SetValue(TagName, tg.Parse[index-1].Name, DataArray[index], 0);
+                                                Plc.SetValue(TagName, tg.Parse[index-1].Name, DataArray[index].StartsWith(" ") ? DataArray[index].Substring(1) : DataArray[index], 0);
                                             }
 
                                         }

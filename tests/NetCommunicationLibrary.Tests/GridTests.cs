@@ -153,6 +153,30 @@ namespace NetCommunicationLibrary.Tests
             Assert.False(server.ThreadBlocking);
         }
 
+        // J10: an upload does not cross the polling thread's reads
+        [Fact]
+        public void UploadsWhilePollingGiveTheConfigurationTagsOwnBytes()
+        {
+            srv.AddRawTag("Cfg", "Limits", 20, 20, 4, false);
+            srv.AddParse("Cfg", "max", 0, TagType.typeInt, 0, "1;0");
+            plc.Write(20, 20, new byte[] { 0x01, 0x02, 0x03, 0x04 });
+            var sig = tools.GreateSignalListFromFile(TestSupport.WriteFile("PLC1;Pump;T;Cfg\n"), "Main")[0];
+            var server = srv;
+
+            using (var polling = new TestSupport.Polling(srv))
+            {
+                polling.Passes(1);
+                srv.ThreadSleepTime = 0;
+                for (int i = 0; i < 100; i++)
+                {
+                    var uploaded = tools.UploadTagList(ref server, sig);
+                    Assert.Equal(new byte[] { 1, 2, 3, 4 }, uploaded[0].ReadRawData);
+                    Assert.Equal(TagState.ReadOk, uploaded[0].lastReadState);
+                    Thread.Sleep(1);
+                }
+            }
+        }
+
         // J12
         [Fact]
         public void DiagnosticListFillsAGridOfTwoColumns()

@@ -65,7 +65,7 @@ namespace NetCommunicationLibrary.Tests
             Assert.Equal(new byte[] { 0x3F, 0xC0, 0x00, 0x00 }, plc.Read(1, 22, 4));
             Assert.Equal(new byte[] { 0x00, 0x4D }, plc.Read(1, 42, 2));
 
-            Assert.Equal((byte)8, srv.GetObjectValue("T", "flag", 0));
+            Assert.Equal(true, srv.GetObjectValue("T", "flag", 0));
             Assert.Equal((byte)200, srv.GetObjectValue("T", "b", 0));
             Assert.Equal('Z', srv.GetObjectValue("T", "c", 0));
             Assert.Equal((ushort)65000, srv.GetObjectValue("T", "w", 0));
@@ -83,6 +83,7 @@ namespace NetCommunicationLibrary.Tests
             Assert.True(srv.SetValue("T", "flag", "0", 0));
             Pass();
             Assert.Equal(new byte[] { 0x80, 0x01 }, plc.Read(1, 4, 2));
+            Assert.Equal(false, srv.GetObjectValue("T", "flag", 0));
         }
 
         // J5: hex and bin input formats
@@ -179,11 +180,13 @@ namespace NetCommunicationLibrary.Tests
             srv.AddRawTag("U", "S2", 1, 48, 6, true);
             srv.AddParse("U", "x", 0, TagType.typeInt, 0, "1;0");
             srv.AddParse("U", "y", 2, TagType.typeReal, 0, "3;2;1;0");
-            srv.AddRawTag("V", "S3", 1, 56, 4, true);
+            srv.AddRawTag("V", "S3", 1, 56, 8, true);
             srv.AddParse("V", "z", 0, TagType.typeDint, 0, "3;2;1;0");
-            plc.Write(1, 48, new byte[] { 0x01, 0x00, 0x40, 0x20, 0x00, 0x00, 0, 0, 0xFF, 0xFF, 0xFF, 0xF9 });
+            srv.AddParse("V", "t", 4, TagType.typeString, 3, "");
+            srv.AddParse("V", "ch", 7, TagType.typeChar, 0, "0");
+            plc.Write(1, 48, new byte[] { 0x01, 0x00, 0x40, 0x20, 0x00, 0x00, 0, 0, 0xFF, 0xFF, 0xFF, 0xF9, (byte)'K', (byte)'a', (byte)'p', (byte)'M' });
             Pass();
-            byte[] before = plc.Read(1, 48, 12);
+            byte[] before = plc.Read(1, 48, 16);
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
             var tools = new S7Tools();
 
@@ -194,8 +197,8 @@ namespace NetCommunicationLibrary.Tests
             Pass();
 
             Assert.Contains("U; 256; 2.5", File.ReadAllLines(file));
-            Assert.Contains("V; -7", File.ReadAllLines(file));
-            Assert.Equal(before, plc.Read(1, 48, 12));
+            Assert.Contains("V; -7; Kap; M", File.ReadAllLines(file));
+            Assert.Equal(before, plc.Read(1, 48, 16));
         }
     }
 }
