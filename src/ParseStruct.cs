@@ -168,8 +168,8 @@ namespace NetCommunicationLibrary
         }
 
         /// <summary>
-        /// Sends a ready print file unchanged. A missing file gives false; after that the result is
-        /// always true, whatever the send returned.
+        /// Sends a ready print file unchanged. A missing file gives false; otherwise the result is
+        /// that of the send.
         /// </summary>
         public bool Print(string prnfile)
         {
@@ -188,7 +188,7 @@ namespace NetCommunicationLibrary
                 reader.Close();
             }
 
-            Print(file);
+            result = Print(file);
 
             return result;
         }
@@ -232,7 +232,7 @@ namespace NetCommunicationLibrary
 
             file = enc.GetBytes(bfile);
 
-            Print(file);
+            result = Print(file);
 
             return result;
         }

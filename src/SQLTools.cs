@@ -290,16 +290,14 @@ namespace NetCommunicationLibrary
         }
 
         /// <summary>
-        /// Closes the reader, then disposes the command and connection. If the reader is null or
-        /// already closed, the exception is logged and the method returns early, so the connection
-        /// is not closed in that case.
+        /// Closes the reader, if there is one, then disposes the command and connection.
         /// </summary>
         public void SQLCloseCorrect(ref SQLConnectionParams DB)
         {
-            if (DB == null) return;
+            if (DB == null || DB.SQLConn == null) return;
             try
             {
-                DB.Reader.Close();
+                if (DB.Reader != null) DB.Reader.Close();
             }
             catch (Exception ex)
             {
@@ -863,6 +861,7 @@ namespace NetCommunicationLibrary
             {
                 DBNumber = -1;
                 Offset = -1;
+                tip = TagType.typeByte;
 
                 PlcName = items[i].TriggerSource.PlcName;
                 ser = Servers.Find(x => x.Name == PlcName);
@@ -913,6 +912,7 @@ namespace NetCommunicationLibrary
             {
                 DBNumber = -1;
                 Offset = -1;
+                tip = TagType.typeByte;
 
                 PlcName = items[i].TriggerSource.PlcName;
                 ser = Servers.Find(x => x.Name == PlcName);

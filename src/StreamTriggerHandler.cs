@@ -70,9 +70,7 @@ namespace NetCommunicationLibrary
                     else
                     {
                         sqlTools.LogWrite("Сервер входного параметра не найден :: "+ ParamItem.PlcName + " триггера " +trigger.Name, "TriggerRun");
-                        // Returns done, not errorServerNotFound, when a named server is absent;
-                        // the failure shows only in the log.
-                        return result;
+                        return RunTriggerState.errorServerNotFound;
                     }
                 }
 
@@ -108,7 +106,10 @@ namespace NetCommunicationLibrary
                     if (con.Reader == null)
                     {
                         if(trigger.output != null)
+                        {
+                            sqlTools.SQLCloseCorrect(ref con);
                             return RunTriggerState.errorDbConnect;
+                        }
                     }
 
                     //Мы можем извелечь дополнительные параметры только в том случае если у нас построенный по алгоритму результат чтения
@@ -146,7 +147,8 @@ namespace NetCommunicationLibrary
                                             else
                                             {
                                                 sqlTools.LogWrite("Сервер выходного параметра не найден :: " + ParamItem.PlcName + " триггера " + trigger.Name, "TriggerRun");
-                                                return result;
+                                                sqlTools.SQLCloseCorrect(ref con);
+                                                return RunTriggerState.errorServerNotFound;
                                             }
                                         }
                                     }
@@ -165,8 +167,6 @@ namespace NetCommunicationLibrary
                     sqlTools.LogWrite(trigger.StoredProcedure + " -> " + Message, "TriggerRun");//Записали срабатывание
                     sqlTools.LogWrite(trigger.StoredProcedure + " -> " + MessageAll, "TriggerRun (Все значения)");//Записали срабатывание
 
-                    // The connection is closed only on paths that reach this line; the early
-                    // returns above skip it.
                     sqlTools.SQLCloseCorrect(ref con);
                 }
             }
@@ -204,7 +204,7 @@ namespace NetCommunicationLibrary
                     else
                     {
                         sqlTools.LogWrite("Сервер входного параметра не найден :: " + ParamItem.PlcName + " триггера " + trigger.Name, "PrintTriggerRun");
-                        return result;
+                        return RunTriggerState.errorServerNotFound;
                     }
                 }
 
@@ -233,7 +233,10 @@ namespace NetCommunicationLibrary
                     if(con.Reader == null)
                     {
                         if(trigger.BindingList != null)
+                        {
+                            sqlTools.SQLCloseCorrect(ref con);
                             return RunTriggerState.errorDbConnect;
+                        }
                     }
 
                     if (con.Reader != null && !con.Reader.IsClosed)
@@ -314,8 +317,7 @@ namespace NetCommunicationLibrary
                     // QueueTrig is a plain Queue shared with producers; the ThreadBlocking spin
                     // only delays execution, it does not guard the Dequeue.
                     EventTrigger trigger = QueueTrig.Dequeue();
-                    // Busy-wait burns a CPU core while ThreadBlocking is set; OnlineRun is never
-                    // reset to false when the loop exits.
+                    // Busy-wait burns a CPU core while ThreadBlocking is set.
                     while (ThreadBlocking) //Обеспечиваем потокобезопасность для разработчика
                     { }
 
@@ -325,6 +327,7 @@ namespace NetCommunicationLibrary
 
                 Thread.Sleep(ThreadSleepTime);
             }
+            OnlineRun = false;
         }
 
         /// <summary>
@@ -351,6 +354,7 @@ namespace NetCommunicationLibrary
 
                 Thread.Sleep(ThreadSleepTime);
             }
+            OnlineRun = false;
         }
     }
 }

@@ -168,6 +168,9 @@ namespace StandIns
 
             var reply = new MemoryStream();
             var r = new BinaryWriter(reply);
+            r.Write((byte)0xE3);                              // ENVCHANGE: SQL collation
+            r.Write((ushort)8);
+            r.Write(new byte[] { 0x07, 0x05, 0x09, 0x04, 0xD0, 0x00, 0x34, 0x00 });
             r.Write((byte)0xAD);                              // LOGINACK
             r.Write((ushort)ack.Length);
             r.Write(ack.ToArray());

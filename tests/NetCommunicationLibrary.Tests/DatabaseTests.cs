@@ -86,8 +86,10 @@ namespace NetCommunicationLibrary.Tests
             var db = Connection();
 
             tools.SQLQueryRequest(ref db, "dbo.Missing", null, null);
-
             Assert.Null(db.Reader);
+            tools.SQLCloseCorrect(ref db);
+
+            Assert.Equal(System.Data.ConnectionState.Closed, db.SQLConn.State);
             Assert.Contains(TestSupport.LogMessages(tools.logTools), m => m.Contains("dbo.Missing") && m.StartsWith("Исключение"));
         }
 

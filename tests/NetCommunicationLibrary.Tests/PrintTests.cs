@@ -74,6 +74,8 @@ namespace NetCommunicationLibrary.Tests
             Assert.False(zebra.Print(template + ".missing", bindings));
             printer.Stop();
             Assert.False(zebra.Print(new byte[] { 1 }));
+            Assert.False(zebra.Print(fallback));
+            Assert.False(zebra.Print(template, bindings));
             Assert.Equal(3, printer.Jobs.Count);
         }
 
@@ -113,6 +115,7 @@ namespace NetCommunicationLibrary.Tests
             Assert.Equal("11", dg.Rows[0].Cells[5].Value);
             Assert.Equal("4", dg.Rows[0].Cells[6].Value);
             Assert.Equal("-1", dg.Rows[1].Cells[5].Value);
+            Assert.Equal("typeByte", dg.Rows[1].Cells[7].Value);
             Assert.Equal(3, bindingGrid.Rows.Count);
             Assert.Equal("@ART@", bindingGrid.Rows[0].Cells[2].Value);
             Assert.Equal("Подменяемое поле в шаблоне", empty1.Columns[2].HeaderText);
@@ -153,9 +156,11 @@ namespace NetCommunicationLibrary.Tests
                     chosen = template + ".missing";
                     handler.QueuePrintTrig.Enqueue(box);
                     Assert.Equal("^XA^FDdefault A-42^FS^XZ", Job(2));
+                    Assert.Equal(RunTriggerState.errorServerNotFound, handler.TriggerRun(tools.LoadPrintTriggerList(PrintTriggers())[1]));
                 }
                 handler.OnlineStop = true;
                 Assert.True(thread.Join(5000));
+                Assert.False(handler.OnlineRun);
             }
         }
     }

@@ -12,7 +12,7 @@ namespace NetCommunicationLibrary.Tests
         const string Triggers =
             "-- trigger;name;plc;tag;parse;supervisor\n" +
             "trigger;Calc;PLC1;In;a;PLC1\n" +
-            "a;PLC1;In;a\nb;PLC1;In;b\nk;PLC1;In;k\n" +
+            "a;PLC1;In;a\nb;PLC1;In;b\nk;PLC1;In;k\nl;PLC1;Out;label\n" +
             "stored_procedure;main;dbo.Calc\n" +
             "sum;PLC1;Out;sum\nlabel;PLC1;Out;label\n" +
             "trigger;Lost;PLCX;In;a;PLC1\n" +
@@ -74,7 +74,7 @@ namespace NetCommunicationLibrary.Tests
             var calc = triggers[0];
             Assert.Equal("PLC1", calc.Supervisor);
             Assert.Equal("In", calc.TriggerSource.Tag);
-            Assert.Equal(new[] { "a", "b", "k" }, calc.input.ConvertAll(x => x.Name));
+            Assert.Equal(new[] { "a", "b", "k", "l" }, calc.input.ConvertAll(x => x.Name));
             Assert.Equal("main", calc.DataBase);
             Assert.Equal("dbo.Calc", calc.StoredProcedure);
             Assert.Equal(new[] { "sum", "label" }, calc.output.ConvertAll(x => x.Name));
@@ -82,7 +82,7 @@ namespace NetCommunicationLibrary.Tests
             Assert.Single(triggers[1].output);
 
             Assert.Equal(new object[] { "1", "Calc", "PLC1", "In", "a", "10", "2", "typeInt" }, Cells(dg, 0));
-            Assert.Equal(new object[] { "-1", "-1" }, new[] { dg.Rows[1].Cells[5].Value, dg.Rows[1].Cells[6].Value });
+            Assert.Equal(new object[] { "-1", "-1", "typeByte" }, new[] { dg.Rows[1].Cells[5].Value, dg.Rows[1].Cells[6].Value, dg.Rows[1].Cells[7].Value });
             Assert.Equal(new object[] { "2", "label", "PLC1", "Out", "label", "10", "20" }, Cells(io, 1));
             outputs = new List<ParamsDefinition> { new ParamsDefinition { Name = "x", PlcName = "PLC1", Tag = "Out", Parse = "nope" } };
             tools.GreateTableInputOutput(ref io, ref outputs, servers);
@@ -108,6 +108,7 @@ namespace NetCommunicationLibrary.Tests
                 return new SqlServerStandIn.ResultSet("extra", "sum", "label").Row("x", (short)p["@a"] + (int)p["@b"], "done");
             });
             plc.Write(10, 2, new byte[] { 0x00, 0x07, 0x00, 0x00, 0x01, 0x00, 0x3F, 0xC0, 0x00, 0x00 });
+            plc.Write(10, 20, new byte[] { (byte)'w', (byte)'x', (byte)'y', (byte)'z' });
             var handler = Handler();
             var thread = new Thread(handler.EventTriggerTread) { IsBackground = true };
 
@@ -122,9 +123,11 @@ namespace NetCommunicationLibrary.Tests
             handler.OnlineStop = true;
             Assert.True(thread.Join(5000));
 
+            Assert.False(handler.OnlineRun);
             Assert.Equal((short)7, received["@a"]);
             Assert.Equal(256, received["@b"]);
             Assert.Equal(1.5f, received["@k"]);
+            Assert.Equal("wxyz", received["@l"]);
             Assert.Equal(new byte[] { 0x00, 0x00, 0x01, 0x07, (byte)'d', (byte)'o', (byte)'n', (byte)'e' }, plc.Read(10, 16, 8));
         }
 
@@ -136,15 +139,20 @@ namespace NetCommunicationLibrary.Tests
             sql.Register("dbo.Broken", p => { throw new InvalidOperationException("broken"); });
             var handler = Handler();
             var broken = tools.LoadTriggerList(TestSupport.WriteFile(Triggers.Replace("main;dbo.Calc\nsum;PLC1;Out;sum\nlabel", "main;dbo.Broken\nsum;PLC1;Out;sum\nlabel")))[0];
+            var lostOutput = tools.LoadTriggerList(TestSupport.WriteFile(Triggers.Replace("main;dbo.Calc\nsum;PLC1;Out;sum\nlabel", "main;dbo.Calc\nsum;PLCX;Out;sum\nlabel")))[0];
+            var connection = handler.DBConnections[0];
 
             using (var polling = new TestSupport.Polling(srv))
             {
                 polling.Passes(1);
-                Assert.Equal(RunTriggerState.done, handler.TriggerRun(triggers[1]));
+                Assert.Equal(RunTriggerState.errorServerNotFound, handler.TriggerRun(triggers[1]));
+                Assert.Equal(RunTriggerState.errorServerNotFound, handler.TriggerRun(lostOutput));
+                Assert.Equal(System.Data.ConnectionState.Closed, connection.SQLConn.State);
                 polling.Passes(2);
                 Assert.Equal(new byte[8], plc.Read(10, 16, 8));
 
                 Assert.Equal(RunTriggerState.errorDbConnect, handler.TriggerRun(broken));
+                Assert.Equal(System.Data.ConnectionState.Closed, connection.SQLConn.State);
                 Assert.Equal(RunTriggerState.done, handler.TriggerRun(triggers[0]));
                 Assert.Equal(RunTriggerState.errorDbConnect, handler.TriggerRun(broken));
             }
