@@ -120,8 +120,8 @@ namespace NetCommunicationLibrary
 
 
         /// <summary>
-        /// Opens a fresh connection, writes the whole buffer and closes. Only a SocketException
-        /// makes the result false; a failed write still returns true.
+        /// Opens a fresh connection, writes the whole buffer and closes. A failed connect or write
+        /// makes the result false.
         /// </summary>
         public bool Print(byte[] buffer)
         {
@@ -139,7 +139,7 @@ namespace NetCommunicationLibrary
                     tcpClient.SendBufferSize = 8192;
                     tcpClient.ReceiveBufferSize = 8192;
                     tcpClient.ReceiveTimeout = 1000;
-                    tcpClient.ReceiveTimeout = 1000;
+                    tcpClient.SendTimeout = 1000;
                     tcpClient.NoDelay = true;
                     // opens a stream to writes the data to the sockets underlying stream
 
@@ -152,16 +152,18 @@ namespace NetCommunicationLibrary
                     }
                     catch(Exception ex)
                     {
-
+                        result = false;
                     }
                 }
-
-                // closes the TCP connection
-                tcpClient.Close();
             }
             catch (System.Net.Sockets.SocketException se)
             {
                 result = false;
+            }
+            finally
+            {
+                // closes the TCP connection
+                tcpClient.Close();
             }
 
             return result;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using NetCommunicationLibrary;
@@ -77,6 +79,15 @@ namespace NetCommunicationLibrary.Tests
             Assert.False(zebra.Print(fallback));
             Assert.False(zebra.Print(template, bindings));
             Assert.Equal(3, printer.Jobs.Count);
+
+            // a printer that resets the connection while a long label is being sent
+            var resetting = new TcpListener(IPAddress.Loopback, 0);
+            resetting.Start();
+            var reset = new Thread(() => { var client = resetting.AcceptTcpClient(); client.Client.LingerState = new LingerOption(true, 0); client.Close(); });
+            reset.Start();
+            Assert.False(new Zebra("127.0.0.1", ((IPEndPoint)resetting.LocalEndpoint).Port).Print(new byte[8 << 20]));
+            reset.Join();
+            resetting.Stop();
         }
 
         // J18
