@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System;
@@ -26,14 +27,14 @@ namespace NetCommunicationLibrary
         public bool ThreadBlocking; //Устанавливаем на время выполнения опасных операций - модификаций очереди триггеров
         public int ThreadSleepTime = 100; //Текущее время ожидания потока
 
-        public Queue<EventTrigger> QueueTrig = new Queue<EventTrigger>(); //Входящая очередь сообщений для SQL
-        public Queue<EventPrintTrigger> QueuePrintTrig = new Queue<EventPrintTrigger>(); //Входящая очередь сообщений для печати
+        public ConcurrentQueue<EventTrigger> QueueTrig = new ConcurrentQueue<EventTrigger>(); //Входящая очередь сообщений для SQL
+        public ConcurrentQueue<EventPrintTrigger> QueuePrintTrig = new ConcurrentQueue<EventPrintTrigger>(); //Входящая очередь сообщений для печати
         public SQLTools sqlTools = new SQLTools();
 
         public StreamTriggerHandler(string name)
         {
             Name = name;
-            QueueTrig = new Queue<EventTrigger>();
+            QueueTrig = new ConcurrentQueue<EventTrigger>();
         }
 
         //Запускаем процесс триггирования
@@ -314,9 +315,9 @@ namespace NetCommunicationLibrary
             {
                 while (QueueTrig.Count() > 0)
                 {
-                    // QueueTrig is a plain Queue shared with producers; the ThreadBlocking spin
-                    // only delays execution, it does not guard the Dequeue.
-                    EventTrigger trigger = QueueTrig.Dequeue();
+                    // QueueTrig is thread-safe, so producers may enqueue while this thread dequeues;
+                    // the ThreadBlocking spin only delays execution.
+                    QueueTrig.TryDequeue(out EventTrigger trigger);
                     // Busy-wait burns a CPU core while ThreadBlocking is set.
                     while (ThreadBlocking) //Обеспечиваем потокобезопасность для разработчика
                     { }
@@ -344,7 +345,7 @@ namespace NetCommunicationLibrary
             {
                 while (QueuePrintTrig.Count() > 0)
                 {
-                    EventPrintTrigger trigger = QueuePrintTrig.Dequeue();
+                    QueuePrintTrig.TryDequeue(out EventPrintTrigger trigger);
                     while (ThreadBlocking) //Обеспечиваем потокобезопасность для разработчика
                     { }
 

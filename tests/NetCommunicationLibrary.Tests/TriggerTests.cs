@@ -131,6 +131,27 @@ namespace NetCommunicationLibrary.Tests
             Assert.Equal(new byte[] { 0x00, 0x00, 0x01, 0x07, (byte)'d', (byte)'o', (byte)'n', (byte)'e' }, plc.Read(10, 16, 8));
         }
 
+        // J19: triggers queued from other threads while the worker dequeues
+        [Fact]
+        public void TriggersQueuedWhileTheWorkerRunsAreAllTaken()
+        {
+            var handler = Handler();
+            handler.ThreadSleepTime = 0;
+            var worker = new Thread(handler.EventTriggerTread) { IsBackground = true };
+            worker.Start();
+            TestSupport.WaitUntil(() => handler.OnlineRun);
+            var producers = new List<Thread>();
+            for (int p = 0; p < 2; p++)
+                producers.Add(new Thread(() => { for (int i = 0; i < 200000; i++) handler.QueueTrig.Enqueue(new EventTrigger()); }));
+            producers.ForEach(x => x.Start());
+            producers.ForEach(x => x.Join());
+
+            TestSupport.WaitUntil(() => handler.QueueTrig.Count == 0);
+            handler.OnlineStop = true;
+            Assert.True(worker.Join(5000));
+            Assert.False(handler.OnlineRun);
+        }
+
         // J19: what a trigger does when its sources or its procedure fail
         [Fact]
         public void FailingTriggersWriteNothing()
