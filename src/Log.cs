@@ -115,8 +115,8 @@ namespace NetCommunicationLibrary
             if (fInfo.Length > FullSize)
             {
                 // Example: log.txt rotated at 14:05:09 on 3 Feb 2024 becomes
-                // log03022024_140509.bak in the same folder.
-                string bakupFileName = (Path.GetDirectoryName(fileName) + @"\" + Path.GetFileNameWithoutExtension(fileName)
+                // log03022024_140509.bak in the same folder, also when the name has no folder.
+                string bakupFileName = (Path.GetDirectoryName(Path.GetFullPath(fileName)) + @"\" + Path.GetFileNameWithoutExtension(fileName)
                     + DateTime.Now.ToString("ddMMyyyy_HHmmss") + ".bak");
 
                 // Two rotations in the same second produce the same name, and File.Move then
@@ -154,9 +154,8 @@ namespace NetCommunicationLibrary
 
             LogMessage newMessage;
 
-            // Count is re-read each pass while items are removed, so about half the queue is
-            // drained per call; the rest waits for the next call.
-            for (int i = 0; i < logItems.Count; i++)
+            // The count is taken once, so every message queued before the call is drained.
+            for (int i = 0, count = logItems.Count; i < count; i++)
             {
                 if (logItems.TryDequeue(out newMessage))
                 {

@@ -221,6 +221,16 @@ namespace NetCommunicationLibrary.Tests
             string[] backups = Directory.GetFiles(dir, "log*.bak");
             Assert.Single(backups);
             Assert.Equal(101, new FileInfo(backups[0]).Length);
+
+            // a log file named without a folder is rotated beside itself
+            string bare = "ncl-" + Guid.NewGuid().ToString("N");
+            var local = new Log { LogFileName = bare + ".txt", LogFullSize = 100 };
+            File.WriteAllText(local.LogFileName, new string('x', 101));
+            local.AddLogMessage("third", "Obj", "Proc");
+            local.PushLogMessage(ref dg);
+            backups = Directory.GetFiles(Environment.CurrentDirectory, bare + "*.bak");
+            Array.ForEach(Directory.GetFiles(Environment.CurrentDirectory, bare + "*"), File.Delete);
+            Assert.Single(backups);
         }
 
         static object[] Row(DataGridView dg, int row, int count)
