@@ -1418,10 +1418,11 @@ namespace NetCommunicationLibrary
 						try
 						{
 							// Example: "FF" becomes "255". Parsing as Int32 means "FFFFFFFF"
-							// becomes "-1" for every integer type, and the later conversion then
-							// decides whether the value fits.
+							// becomes "-1" for every integer type but a dword, which takes the
+							// same 32 bits unsigned; the later conversion then decides whether
+							// the value fits.
 							int dintValue = Convert.ToInt32(NewValue, 16);
-							strValue = dintValue.ToString();
+							strValue = SubTag.Type == TagType.typeDword ? ((uint)dintValue).ToString() : dintValue.ToString();
 						}
 						catch (Exception) { strValue = NewValue; }
 					break;
@@ -1460,9 +1461,10 @@ namespace NetCommunicationLibrary
 					case TagType.typeDint:
 						try
 						{
-							// Example: "101" becomes "5".
+							// Example: "101" becomes "5". A dword takes all 32 bits unsigned, as
+							// for hex.
 							int dintValue = Convert.ToInt32(NewValue, 2);
-							strValue = dintValue.ToString();
+							strValue = SubTag.Type == TagType.typeDword ? ((uint)dintValue).ToString() : dintValue.ToString();
 						}
 						catch (Exception) { strValue = NewValue; }
 					break;
@@ -1658,6 +1660,7 @@ namespace NetCommunicationLibrary
 				byte[] source_arr = new byte[(SubTag.GetSize())];
 				Marshal.StructureToPtr(res, pnt, true); 
 				Marshal.Copy(pnt, source_arr, 0, source_arr.Count());
+				Marshal.FreeHGlobal(pnt);
 				source_arr = SortByOrder(source_arr, SubTag.order);
 				
 				// Requires an order with at least two entries. With fewer, the index throws and is
@@ -1669,8 +1672,6 @@ namespace NetCommunicationLibrary
 				// Overwrites that position in source_arr with the byte already in the tag buffer,
 				// leaving the other byte from the new value.
 				Array.Copy(st.Tag.WriteRawData, SubTag.Offset + arrayId * SubTag.GetSize() + begin, source_arr, begin, 1);
-
-				Marshal.FreeHGlobal(pnt);
 
 				if (SubTag.Offset + ((arrayId + 1) * SubTag.GetSize()) <= Tag.size)
 				{

@@ -84,6 +84,13 @@ namespace NetCommunicationLibrary.Tests
             Pass();
             Assert.Equal(new byte[] { 0x80, 0x01 }, plc.Read(1, 4, 2));
             Assert.Equal(false, srv.GetObjectValue("T", "flag", 0));
+
+            // a bit of the second element keeps the rest of that element's word
+            plc.Write(1, 6, new byte[] { 0x40, 0x00 });
+            Pass();
+            Assert.True(srv.SetValue("T", "flag", "1", 1));
+            Pass();
+            Assert.Equal(new byte[] { 0x80, 0x01, 0x40, 0x08 }, plc.Read(1, 4, 4));
         }
 
         // J5: hex and bin input formats
