@@ -610,8 +610,8 @@ namespace NetCommunicationLibrary
             Col.ReadOnly = true;
             Column.Add(Col);
 
-            // Col is not recreated, so all three list entries are the same object and end up with
-            // the last settings: three value columns titled "значение".
+            // S7Column is a struct, so each Add keeps a copy and Col can be reused for the next
+            // column.
             Col.ColType = VATColumnType.name;
             Col.HeaderName = "параметр";
             Col.ReadOnly = true;
@@ -734,14 +734,15 @@ namespace NetCommunicationLibrary
             return header;
             }
         /// <summary>
-        /// The list must not be empty: tag[0] is read for the header. The file is overwritten. A
-        /// throwaway server wraps the list only so GetValue can format the values.
+        /// The list must not be empty: tag[0] is read for the header before the file is opened. The
+        /// file is overwritten. A throwaway server wraps the list only so GetValue can format the
+        /// values.
         /// </summary>
         public void SaveTagListToFile(string FileName, List<RawTag> tag)
             {
-            StreamWriter sw = new StreamWriter(File.Open(FileName, FileMode.Create));
-
             string[] header = GetParseStructComment(tag[0]);
+
+            StreamWriter sw = new StreamWriter(File.Open(FileName, FileMode.Create));
 
             string[] LeadString = new string[] {
                 "-- Файл : " + FileName + "  - (комментарий формируется автоматически)" ,
