@@ -313,11 +313,10 @@ namespace NetCommunicationLibrary
 
             while (!OnlineStop)
             {
-                while (QueueTrig.Count() > 0)
+                // QueueTrig is thread-safe, so producers may enqueue while this thread dequeues;
+                // the ThreadBlocking spin only delays execution.
+                while (QueueTrig.TryDequeue(out EventTrigger trigger))
                 {
-                    // QueueTrig is thread-safe, so producers may enqueue while this thread dequeues;
-                    // the ThreadBlocking spin only delays execution.
-                    QueueTrig.TryDequeue(out EventTrigger trigger);
                     // Busy-wait burns a CPU core while ThreadBlocking is set.
                     while (ThreadBlocking) //Обеспечиваем потокобезопасность для разработчика
                     { }
@@ -343,9 +342,8 @@ namespace NetCommunicationLibrary
 
             while (!OnlineStop)
             {
-                while (QueuePrintTrig.Count() > 0)
+                while (QueuePrintTrig.TryDequeue(out EventPrintTrigger trigger))
                 {
-                    QueuePrintTrig.TryDequeue(out EventPrintTrigger trigger);
                     while (ThreadBlocking) //Обеспечиваем потокобезопасность для разработчика
                     { }
 
