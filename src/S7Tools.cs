@@ -90,7 +90,6 @@ namespace NetCommunicationLibrary
                 {
                     using (StreamReader sr = File.OpenText(FileName))
                         {
-                            bool fFirstString = true;
                             String s = "";
 
                             while ((s = sr.ReadLine()) != null)
@@ -206,7 +205,6 @@ namespace NetCommunicationLibrary
                 {
                 using (StreamReader sr = File.OpenText(FileName))
                     {
-                    bool fFirstString = true;
                     String s = "";
 
                     while ((s = sr.ReadLine()) != null)
@@ -293,7 +291,6 @@ namespace NetCommunicationLibrary
                 {
                 using (StreamReader sr = File.OpenText(FileName))
                     {
-                    bool fFirstString = true;
                     String s = "";
 
                     while ((s = sr.ReadLine()) != null)
@@ -347,7 +344,6 @@ namespace NetCommunicationLibrary
                 {
                 using (StreamReader sr = File.OpenText(FileName))
                     {
-                    bool fFirstString = true;
                     String s = "";
 
                     while ((s = sr.ReadLine()) != null)
@@ -813,7 +809,6 @@ namespace NetCommunicationLibrary
                 {
                     using (StreamReader sr = File.OpenText(FileName))
                     {
-                        bool fFirstString = true;
                         String s = "";
 
                         while ((s = sr.ReadLine()) != null)
@@ -866,7 +861,6 @@ namespace NetCommunicationLibrary
                 {
                 using (StreamReader sr = File.OpenText(FileName))
                     {
-                    bool fFirstString = true;
                     String s = "";
 
                     while ((s = sr.ReadLine()) != null)

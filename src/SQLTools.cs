@@ -90,7 +90,6 @@ namespace NetCommunicationLibrary
             {
                 using (System.IO.StreamReader sr = System.IO.File.OpenText(FileName))
                 {
-                    bool close = true;
                     string s = "";
 
                     while ((s = sr.ReadLine()) != null)
@@ -333,7 +332,6 @@ namespace NetCommunicationLibrary
                 SQLStoredProcedureDefinition SPD;
                 using (System.IO.StreamReader sr = System.IO.File.OpenText(FileName))
                 {
-                    bool close = true;
                     string s = "";
 
                     while ((s = sr.ReadLine()) != null)
@@ -437,7 +435,6 @@ namespace NetCommunicationLibrary
             {
                 using (System.IO.StreamReader sr = System.IO.File.OpenText(FileName))
                 {
-                    bool close = true;
                     string s = "";
 
                     while ((s = sr.ReadLine()) != null)
@@ -610,7 +607,6 @@ namespace NetCommunicationLibrary
             {
                 using (System.IO.StreamReader sr = System.IO.File.OpenText(FileName))
                 {
-                    bool close = true;
                     string s = "";
 
                     while ((s = sr.ReadLine()) != null)

@@ -307,8 +307,6 @@ namespace NetCommunicationLibrary
         //Запускаем очередь тригерров на исполнение
         public void EventTriggerTread()
         {
-            Queue<EventTrigger> TempQueue = new Queue<EventTrigger>(); //В эту переменную получим события из основной очереди в реальном времени
-
             OnlineRun = true;
 
             while (!OnlineStop)
@@ -336,8 +334,6 @@ namespace NetCommunicationLibrary
         /// </summary>
         public void EventPrintTriggerTread()
         {
-            Queue<EventPrintTrigger> TempQueue = new Queue<EventPrintTrigger>(); //В эту переменную получим события из основной очереди в реальном времени
-
             OnlineRun = true;
 
             while (!OnlineStop)

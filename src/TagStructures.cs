@@ -680,9 +680,6 @@ namespace NetCommunicationLibrary
                 // Open the file to read from.
                 using (StreamReader sr = File.OpenText(FileName))
                 {
-                    string extension = Path.GetExtension(FileName);
-
-                    bool conf = true; //первый запуск
                     string s = "";
                     while ((s = sr.ReadLine()) != null)
                     {
