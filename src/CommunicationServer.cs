@@ -112,7 +112,6 @@ namespace NetCommunicationLibrary
 			// size 4 and arrayId 1 give 3 + 2*4 = 11, which must be <= Tag.size.
 			if (Parse.Offset + ((arrayId + 1) * Parse.GetSize()) <= Tag.size)
 			{
-				res = new byte[Parse.GetSize()];
 				if (write)
 				{
 					// The copy starts at Offset plus the item stride. Example: Offset 3, size
@@ -244,7 +243,7 @@ namespace NetCommunicationLibrary
 					result += " " + rawdata[i].ToString("x2");
 				break;
 			case "dec":
-				result = result = "";
+				result = "";
 				for(int i = 0; i < rawdata.Length; i++)
 					result += " " + rawdata[i].ToString("d2");
 				break;
@@ -759,9 +758,7 @@ namespace NetCommunicationLibrary
 				// The unmanaged block has SubTag.GetSize() bytes. PtrToStructure reads only as
 				// many bytes as the target type needs.
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (byte)Marshal.PtrToStructure(pnt, typeof(byte) );
@@ -786,9 +783,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (byte)Marshal.PtrToStructure(pnt, typeof(byte) );
@@ -816,9 +811,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (char)Marshal.PtrToStructure(pnt, typeof(char) );
@@ -843,9 +836,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (char)Marshal.PtrToStructure(pnt, typeof(char) );
@@ -872,9 +863,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (UInt16)Marshal.PtrToStructure(pnt, typeof(ushort) );
@@ -899,9 +888,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (UInt16)Marshal.PtrToStructure(pnt, typeof(ushort) );
@@ -928,9 +915,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (Int16)Marshal.PtrToStructure(pnt, typeof(Int16) );
@@ -955,9 +940,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (short)Marshal.PtrToStructure(pnt, typeof(short));
@@ -985,9 +968,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
                 tmpres = (UInt16)Marshal.PtrToStructure(pnt, typeof(ushort) );
@@ -1021,9 +1002,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
                 tmpres = (UInt16)Marshal.PtrToStructure(pnt, typeof(ushort) );
@@ -1056,9 +1035,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (uint)Marshal.PtrToStructure(pnt, typeof(uint) );
@@ -1083,9 +1060,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (uint)Marshal.PtrToStructure(pnt, typeof(uint) );
@@ -1112,9 +1087,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (int)Marshal.PtrToStructure(pnt, typeof(int) );
@@ -1139,9 +1112,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (int)Marshal.PtrToStructure(pnt, typeof(int) );
@@ -1168,9 +1139,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (float)Marshal.PtrToStructure(pnt, typeof(float) );
@@ -1195,9 +1164,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (float)Marshal.PtrToStructure(pnt, typeof(float) );
@@ -1229,8 +1196,7 @@ namespace NetCommunicationLibrary
 			Encoding enc = Encoding.Default;
 			try
 			{
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-				source_arr = getRowData(Tag, SubTag, arrayId, false, order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, order);
 
 				res = enc.GetString(source_arr);
 				resp = source_arr;
@@ -1254,8 +1220,7 @@ namespace NetCommunicationLibrary
 			Encoding enc = Encoding.Default;
 			try
 			{
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-				source_arr = getRowData(Tag, SubTag, arrayId, false, order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, order);
 
 				res = enc.GetString(source_arr);
 				resp = source_arr;
@@ -1280,9 +1245,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (double)Marshal.PtrToStructure(pnt, typeof(double) );
@@ -1307,9 +1270,7 @@ namespace NetCommunicationLibrary
 			try
 			{
 				IntPtr pnt = Marshal.AllocHGlobal(SubTag.GetSize());
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-
-				source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
+				byte[] source_arr = getRowData(Tag, SubTag, arrayId, false, SubTag.order);
 
                 Marshal.Copy(source_arr, 0, pnt, SubTag.GetSize());
 				res = (double)Marshal.PtrToStructure(pnt, typeof(double) );
@@ -1963,10 +1924,8 @@ namespace NetCommunicationLibrary
 			Encoding enc = Encoding.Default;
 			try
 			{
-				byte[] source_arr = new byte[(SubTag.GetSize())];
-				// Encodes with the system ANSI code page. The array allocated above is replaced,
-				// so its length sets no limit.
-				source_arr = enc.GetBytes(res);
+				// Encodes with the system ANSI code page; the item size limits only the copies below.
+				byte[] source_arr = enc.GetBytes(res);
 
 				if (SubTag.Offset + ((arrayId + 1) * SubTag.GetSize()) <= Tag.size)
 				{
@@ -2081,9 +2040,9 @@ namespace NetCommunicationLibrary
 		/// </summary>
 		public void CommServerTread()
 		{
-			RawTag locTag = new RawTag();
-			WriteTag Tag = new WriteTag();
-			object RawDataObject = new object();
+			RawTag locTag;
+			WriteTag Tag;
+			object RawDataObject;
 
 			int formUpdateCount = 0;
 
@@ -2179,9 +2138,7 @@ namespace NetCommunicationLibrary
 				{
 					if (tparse.HasHandlerOnChanges())
 					{
-						var localTag = Tag;
-						var localTparse = tparse;
-						localTparse.CheckChanges(GetValue(localTag.Name, localTparse.Name, 0, ""), Name, localTag.Name, localTag.lastReadState);
+						tparse.CheckChanges(GetValue(Tag.Name, tparse.Name, 0, ""), Name, Tag.Name, Tag.lastReadState);
 					}
 				}
 			}

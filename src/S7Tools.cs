@@ -696,14 +696,13 @@ namespace NetCommunicationLibrary
         public List<RawTag> UploadTagList(ref S7Server Server, SignalList sig)
             {
             List<RawTag> resultList = new List<RawTag>();
-            SignalList lsig = sig;
             RawTag tg;
 
             // Only config tags are uploaded. ThreadBlocking is set around each upload and cleared
             // afterwards; an exception from UploadTag leaves it set.
             for (int index = 0; index < sig.SignalRecord.Count; index++)
                 {
-                tg = Server.CyclicTag.Find(x => x.Name == lsig.SignalRecord[index].NameCfg );
+                tg = Server.CyclicTag.Find(x => x.Name == sig.SignalRecord[index].NameCfg );
                 if (tg != null)
                     {
                     Server.ThreadBlocking = true;
