@@ -422,12 +422,12 @@ namespace NetCommunicationLibrary
             {
                 case TagType.typeBool:
 					bool BoolRes = false;
-					byte[] rawBool = GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
+					GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
 					result = ValueToString(BoolRes, format);
                     break;
                 case TagType.typeByte:
 					var ByteRes = new byte();
-					byte[] rawByte = GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
+					GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
 					result = ValueToString(ByteRes, format);
                     break;
                 case TagType.typeChar:
@@ -437,22 +437,22 @@ namespace NetCommunicationLibrary
                     break;
                 case TagType.typeInt:
                     Int16 IntRes = 0;
-					byte[] rawInt = GetItemValue(Tag, SubTag, ref IntRes, arrayId);
+					GetItemValue(Tag, SubTag, ref IntRes, arrayId);
 					result = ValueToString(IntRes, format);
                     break;
                 case TagType.typeDint:
 					Int32 DintRes = 0;
-					byte[] rawDint = GetItemValue(Tag, SubTag, ref DintRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DintRes, arrayId);
 					result = ValueToString(DintRes, format);
 					break;
 				case TagType.typeDword:
 					uint DwordRes = 0;
-					byte[] rawDword = GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
 					result = ValueToString(DwordRes, format);
 					break;
 				case TagType.typeWord:
 					UInt16 WordRes = 0;
-					byte[] rawWord = GetItemValue(Tag, SubTag, ref WordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref WordRes, arrayId);
 					result = ValueToString(WordRes, format);
 					break;
 				case TagType.typeReal:
@@ -488,12 +488,12 @@ namespace NetCommunicationLibrary
             {
                 case TagType.typeBool:
 					bool BoolRes = false;
-					byte[] rawBool = GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
+					GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
 					result = ValueToString(BoolRes, format);
                     break;
                 case TagType.typeByte:
 					var ByteRes = new byte();
-					byte[] rawByte = GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
+					GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
 					result = ValueToString(ByteRes, format);
                     break;
                 case TagType.typeChar:
@@ -503,22 +503,22 @@ namespace NetCommunicationLibrary
                     break;
                 case TagType.typeInt:
                     Int16 IntRes = 0;
-					byte[] rawInt = GetItemValue(Tag, SubTag, ref IntRes, arrayId);
+					GetItemValue(Tag, SubTag, ref IntRes, arrayId);
 					result = ValueToString(IntRes, format);
                     break;
                 case TagType.typeDint:
 					Int32 DintRes = 0;
-					byte[] rawDint = GetItemValue(Tag, SubTag, ref DintRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DintRes, arrayId);
 					result = ValueToString(DintRes, format);
 					break;
 				case TagType.typeDword:
 					uint DwordRes = 0;
-					byte[] rawDword = GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
 					result = ValueToString(DwordRes, format);
 					break;
 				case TagType.typeWord:
 					UInt16 WordRes = 0;
-					byte[] rawWord = GetItemValue(Tag, SubTag, ref WordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref WordRes, arrayId);
 					result = ValueToString(WordRes, format);
 					break;
 				case TagType.typeReal:
@@ -557,12 +557,12 @@ namespace NetCommunicationLibrary
             {
                 case TagType.typeBool:
 					bool BoolRes = false;
-					byte[] rawBool = GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
+					GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
 					result = ValueToString(BoolRes, format);
                     break;
                 case TagType.typeByte:
 					var ByteRes = new byte();
-					byte[] rawByte = GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
+					GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
 					result = ValueToString(ByteRes, format);
                     break;
                 case TagType.typeChar:
@@ -572,22 +572,22 @@ namespace NetCommunicationLibrary
                     break;
                 case TagType.typeInt:
                     Int16 IntRes = 0;
-					byte[] rawInt = GetItemValue(Tag, SubTag, ref IntRes, arrayId);
+					GetItemValue(Tag, SubTag, ref IntRes, arrayId);
 					result = ValueToString(IntRes, format);
                     break;
                 case TagType.typeDint:
 					Int32 DintRes = 0;
-					byte[] rawDint = GetItemValue(Tag, SubTag, ref DintRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DintRes, arrayId);
 					result = ValueToString(DintRes, format);
 					break;
 				case TagType.typeDword:
 					uint DwordRes = 0;
-					byte[] rawDword = GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
 					result = ValueToString(DwordRes, format);
 					break;
 				case TagType.typeWord:
 					UInt16 WordRes = 0;
-					byte[] rawWord = GetItemValue(Tag, SubTag, ref WordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref WordRes, arrayId);
 					result = ValueToString(WordRes, format);
 					break;
 				case TagType.typeReal:
@@ -623,12 +623,12 @@ namespace NetCommunicationLibrary
             {
                 case TagType.typeBool:
 					bool BoolRes = false;
-					byte[] rawBool = GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
+					GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
 					result = ValueToString(BoolRes, format);
                     break;
                 case TagType.typeByte:
 					var ByteRes = new byte();
-					byte[] rawByte = GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
+					GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
 					result = ValueToString(ByteRes, format);
                     break;
                 case TagType.typeChar:
@@ -638,22 +638,22 @@ namespace NetCommunicationLibrary
                     break;
                 case TagType.typeInt:
                     Int16 IntRes = 0;
-					byte[] rawInt = GetItemValue(Tag, SubTag, ref IntRes, arrayId);
+					GetItemValue(Tag, SubTag, ref IntRes, arrayId);
 					result = ValueToString(IntRes, format);
                     break;
                 case TagType.typeDint:
 					Int32 DintRes = 0;
-					byte[] rawDint = GetItemValue(Tag, SubTag, ref DintRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DintRes, arrayId);
 					result = ValueToString(DintRes, format);
 					break;
 				case TagType.typeDword:
 					uint DwordRes = 0;
-					byte[] rawDword = GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
 					result = ValueToString(DwordRes, format);
 					break;
 				case TagType.typeWord:
 					UInt16 WordRes = 0;
-					byte[] rawWord = GetItemValue(Tag, SubTag, ref WordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref WordRes, arrayId);
 					result = ValueToString(WordRes, format);
 					break;
 				case TagType.typeReal:
@@ -688,12 +688,12 @@ namespace NetCommunicationLibrary
             {
                 case TagType.typeBool:
 					bool BoolRes = false;
-					byte[] rawBool = GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
+					GetItemValue(Tag, SubTag, ref BoolRes, arrayId);
 					result = ValueToString(BoolRes, format);
                     break;
                 case TagType.typeByte:
 					var ByteRes = new byte();
-					byte[] rawByte = GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
+					GetItemValue(Tag, SubTag, ref ByteRes, arrayId);
 					result = ValueToString(ByteRes, format);
                     break;
                 case TagType.typeChar:
@@ -703,22 +703,22 @@ namespace NetCommunicationLibrary
                     break;
                 case TagType.typeInt:
                     Int16 IntRes = 0;
-					byte[] rawInt = GetItemValue(Tag, SubTag, ref IntRes, arrayId);
+					GetItemValue(Tag, SubTag, ref IntRes, arrayId);
 					result = ValueToString(IntRes, format);
                     break;
                 case TagType.typeDint:
 					Int32 DintRes = 0;
-					byte[] rawDint = GetItemValue(Tag, SubTag, ref DintRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DintRes, arrayId);
 					result = ValueToString(DintRes, format);
 					break;
 				case TagType.typeDword:
 					uint DwordRes = 0;
-					byte[] rawDword = GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref DwordRes, arrayId);
 					result = ValueToString(DwordRes, format);
 					break;
 				case TagType.typeWord:
 					UInt16 WordRes = 0;
-					byte[] rawWord = GetItemValue(Tag, SubTag, ref WordRes, arrayId);
+					GetItemValue(Tag, SubTag, ref WordRes, arrayId);
 					result = ValueToString(WordRes, format);
 					break;
 				case TagType.typeReal:
