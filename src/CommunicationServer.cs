@@ -85,7 +85,7 @@ namespace NetCommunicationLibrary
 				{
 					// Non-numeric entries throw FormatException, which is swallowed, so that byte
 					// is dropped rather than failing the whole call.
-					var s = Convert.ToInt32(or[i].ToString());
+					var s = Convert.ToInt32(or[i]);
 					if (s > -1 && s < x.Length)
 					{
 						res[s] = x[i];
@@ -396,7 +396,7 @@ namespace NetCommunicationLibrary
 					result = StringRes;
 					break;
 				case TagType.typeDouble:
-					var DoubleRes = (double)0;
+					double DoubleRes = 0.0;
 					GetItemValue(TagName, ParseTagName, ref DoubleRes, arrayId);
 					result = DoubleRes;
 					break;

@@ -876,7 +876,7 @@ namespace NetCommunicationLibrary
                             // The absolute offset is the tag's start in the block plus the parse
                             // entry's offset inside it. For example, a tag at 100 with a parse
                             // offset of 4 gives 104.
-                            Offset = (int)((S7TagProperties)tag.Properties).Offset + parse.Offset;
+                            Offset = ((S7TagProperties)tag.Properties).Offset + parse.Offset;
                             tip = parse.Type;
                         }
                     }
@@ -924,7 +924,7 @@ namespace NetCommunicationLibrary
                         if (parse != null)
                         {
                             DBNumber = ((S7TagProperties)tag.Properties).DataBlockNumber;
-                            Offset = (int)((S7TagProperties)tag.Properties).Offset + parse.Offset;
+                            Offset = ((S7TagProperties)tag.Properties).Offset + parse.Offset;
                             tip = parse.Type;
                         }
                     }
@@ -977,7 +977,7 @@ namespace NetCommunicationLibrary
                             if (parse != null)
                             {
                                 DBNumber = ((S7TagProperties)tag.Properties).DataBlockNumber;
-                                Offset = (int)((S7TagProperties)tag.Properties).Offset + parse.Offset;
+                                Offset = ((S7TagProperties)tag.Properties).Offset + parse.Offset;
                             }
                         }
                     }
