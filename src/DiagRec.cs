@@ -1,11 +1,11 @@
 namespace NetCommunicationLibrary
 {
     //Запись диагностического буфера
+    /// <summary>
+    /// Identifies a controller and a data block for a diagnostic buffer entry.
+    /// </summary>
     public class DiagRec
     {
-        /// <summary>
-        /// Identifies a controller and a data block for a diagnostic buffer entry.
-        /// </summary>
         public string PlcName;
         public int DataBlockNumber;
     }

@@ -5,7 +5,8 @@ namespace NetCommunicationLibrary
     public struct SQLStoredProcedureDefinition
     {
         /// <summary>
-        /// Holds the procedure text beside its name, which identifies it when run.
+        /// Says what the procedure is for (a template entry such as save or load); FunctionName is
+        /// the stored procedure that does it for one structure.
         /// </summary>
         public string FunctionDefinition;
         public string FunctionName;

@@ -11,11 +11,11 @@ namespace NetCommunicationLibrary
     }
 
     //Сигнальный список
+    /// <summary>
+    /// Groups state and configuration tag names for one server.
+    /// </summary>
     public class SignalList
     {
-        /// <summary>
-        /// Groups state and configuration tag names for one server.
-        /// </summary>
         public string Name; //ИМЯ списка
         public string ServerName; //Где находится сигнал
         public List<SignalRec> SignalRecord; //Прием сигнала от PLC

@@ -14,10 +14,6 @@ namespace NetCommunicationLibrary
     /// </summary>
     public class StreamTriggerHandler
     {
-        /// <summary>
-        /// Runs one trigger: reads input values from the PLCs, calls the stored procedure and
-        /// writes matching result columns back to PLC tags.
-        /// </summary>
         public string Name;
         public List<S7Server> Servers;  //Список подключенных серверов ввода-вывода
         public List<SQLConnectionParams> DBConnections; //Параметры запросов базы данных
@@ -38,6 +34,10 @@ namespace NetCommunicationLibrary
         }
 
         //Запускаем процесс триггирования
+        /// <summary>
+        /// Runs one trigger: reads input values from the PLCs, calls the stored procedure and
+        /// writes matching result columns back to PLC tags.
+        /// </summary>
         public RunTriggerState TriggerRun(EventTrigger trigger)
         {
             RunTriggerState result = RunTriggerState.done;

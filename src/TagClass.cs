@@ -10,12 +10,12 @@ namespace NetCommunicationLibrary
     public delegate void alarmUpdate(List<RawTag> CyclicTag);
     public delegate void archUpdate(List<RawTag> CyclicTag);
 
+    /// <summary>
+    /// Enum values carry no explicit numbers, so inserting or reordering members changes the
+    /// integer of every later value.
+    /// </summary>
     public enum TagType
     {
-        /// <summary>
-        /// Enum values carry no explicit numbers, so inserting or reordering members changes the
-        /// integer of every later value.
-        /// </summary>
         typeBool, typeByte, typeChar, typeWord, typeInt, typeDword, typeDint, typeReal, typeString, typeDouble
     }
 
