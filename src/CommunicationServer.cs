@@ -2053,9 +2053,8 @@ namespace NetCommunicationLibrary
 			{
 				// Writes are sent before the reads in the same pass, so the next poll already sees
 				// the written values.
-				while (QueueTag.Count() > 0)
+				while (QueueTag.TryDequeue(out Tag))
 				{
-					QueueTag.TryDequeue(out Tag);
 					// Holding the lock during each request keeps other code that locks this
 					// instance from running between requests.
 					lock (this)
@@ -2065,9 +2064,8 @@ namespace NetCommunicationLibrary
 					}
 				}
 
-				while (RawQueueData.Count() > 0)
+				while (RawQueueData.TryDequeue(out RawDataObject))
 				{
-					RawQueueData.TryDequeue(out RawDataObject);
 					lock (this)
 					{
 						LoadRawData(ref RawDataObject);

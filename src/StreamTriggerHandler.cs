@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using System.Linq;
 using System.Threading;
 using System;
 using System.Data.SqlClient;
